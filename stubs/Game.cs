@@ -75,8 +75,9 @@ public class Player : MonoBehaviour
         if (FindClosestSnapPoints(ghost, 0.5f, out Transform a, out Transform b, m_tempPieces))
             ghost.position += b.position - a.position;
 
+        Collider[] placedBoxes = m_tempPieces.SelectMany(p => p.GetComponentsInChildren<Collider>()).ToArray();
         bool overlaps = m_placementGhost.GetComponentsInChildren<Collider>().Any(mine =>
-            m_tempPieces.SelectMany(p => p.GetComponentsInChildren<Collider>()).Any(theirs => Overlap(mine, theirs)));
+            placedBoxes.Any(theirs => Overlap(mine, theirs)));
         m_placementStatus = overlaps ? PlacementStatus.InvalidPlacementZone : PlacementStatus.Valid;
         SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
     }
@@ -112,8 +113,9 @@ public class Player : MonoBehaviour
         int placed = LayerMask.NameToLayer("piece");
         pieces.AddRange(Piece.s_allPieces.Where(p => p.gameObject.layer == placed && p.gameObject.activeInHierarchy));
         float best = maxSnapDistance;
+        Transform[] placedPoints = pieces.SelectMany(p => SnapPoints(p.transform)).ToArray();
         foreach (Transform mine in SnapPoints(ghost))
-            foreach (Transform theirs in pieces.SelectMany(p => SnapPoints(p.transform)))
+            foreach (Transform theirs in placedPoints)
             {
                 float distance = Vector3.Distance(mine.position, theirs.position);
                 if (distance >= best) continue;
