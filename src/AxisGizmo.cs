@@ -109,13 +109,13 @@ namespace AnyAngle
                 int j = (i + 1) % segs;
 
                 tris[i * 6] = i;
-                tris[i * 6 + 1] = segs;
-                tris[i * 6 + 2] = j;
+                tris[i * 6 + 1] = j;
+                tris[i * 6 + 2] = segs;
 
                 // The base triangle takes the rim pair in the opposite order to the side triangle.
-                tris[i * 6 + 3] = j;
+                tris[i * 6 + 3] = i;
                 tris[i * 6 + 4] = segs + 1;
-                tris[i * 6 + 5] = i;
+                tris[i * 6 + 5] = j;
             }
 
             var mesh = new Mesh { vertices = verts, triangles = tris };
