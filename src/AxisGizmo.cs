@@ -202,7 +202,7 @@ namespace AnyAngle
         internal static void Tick(PlacementAdjust.Axis mode)
         {
             Player player = Player.m_localPlayer;
-            GameObject ghost = player != null ? PlacementAdjust.AccessTools_Ghost(player) : null;
+            GameObject ghost = player != null ? PlacementAdjust.GhostOf(player) : null;
             Camera cam = Camera.main;
 
             // All four conditions must hold; otherwise the root is hidden and DrawLabel skips

@@ -211,7 +211,7 @@ namespace AnyAngle
         {
             Player local = Player.m_localPlayer;
             if (local == null) return;
-            GameObject ghost = AccessTools_Ghost(local);
+            GameObject ghost = GhostOf(local);
             if (ghost == null) return;
 
             // Each amount is scaled onto one of the three direction vectors Nudge.MoveAxes gives
@@ -412,11 +412,11 @@ namespace AnyAngle
         {
             Player local = Player.m_localPlayer;
             if (local == null) return null;
-            GameObject ghost = AccessTools_Ghost(local);
+            GameObject ghost = GhostOf(local);
             return ghost != null ? ghost.GetComponent<Piece>() : null;
         }
 
-        internal static GameObject AccessTools_Ghost(Player p)
+        internal static GameObject GhostOf(Player p)
         {
             // Reads the game's private placement ghost field through a reflection accessor that is
             // built on every call.
