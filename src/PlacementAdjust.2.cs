@@ -244,8 +244,8 @@ namespace AnyAngle
 
             // Both values replace the current ones outright; a piece without these keys gives
             // zero, which clears the offset and the tilt.
-            Offset = zdo.GetVec3("vbb_off", Vector3.zero);
-            Euler = zdo.GetVec3("vbb_rot", Vector3.zero);
+            Offset = zdo.GetVec3(Nudge.OffsetKey, Vector3.zero);
+            Euler = zdo.GetVec3(Nudge.RotKey, Vector3.zero);
             local.Message(MessageHud.MessageType.TopLeft, "Offset and rotation copied");
         }
 
