@@ -143,7 +143,7 @@ namespace AnyAngle
                 return;
             }
 
-            if (Input.GetKeyDown(Plugin.CycleStep.Value)) CycleStep(1);
+            if (Input.GetKeyDown(Plugin.StepUp.Value)) CycleStep(1);
             if (Input.GetKeyDown(Plugin.StepDown.Value)) CycleStep(-1);
             if (Input.GetKeyDown(Plugin.ResetKey.Value)) Reset();
             // CopyKey is a shortcut that can carry modifiers, so it is tested with IsDown rather
@@ -366,7 +366,7 @@ namespace AnyAngle
                 new KeyValuePair<string, string>(Name(Plugin.WheelSide.Value) + " + Wheel", "Move left / right"),
                 new KeyValuePair<string, string>(Name(Plugin.WheelHeight.Value) + " + Wheel", "Move up / down"),
                 new KeyValuePair<string, string>("Shift + Ctrl + Wheel", "Step size: " + StepNames[step]),
-                new KeyValuePair<string, string>(Pair(Plugin.CycleStep.Value, Plugin.StepDown.Value), "Step size up / down"),
+                new KeyValuePair<string, string>(Pair(Plugin.StepUp.Value, Plugin.StepDown.Value), "Step size up / down"),
                 new KeyValuePair<string, string>("Arrows, PgUp, PgDn", "Move with keys"),
                 new KeyValuePair<string, string>(Name(Plugin.ResetKey.Value), "Reset"),
                 new KeyValuePair<string, string>(Plugin.CopyKey.Value.ToString().Replace(" + ", "+"), "Copy from piece"),

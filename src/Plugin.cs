@@ -42,7 +42,7 @@ namespace AnyAngle
         /// </summary>
         internal static ConfigEntry<KeyCode> Forward, Back, Left, Right, Up, Down;
         internal static ConfigEntry<KeyCode> WheelDepth, WheelSide, WheelHeight;
-        internal static ConfigEntry<KeyCode> CycleStep, StepDown, ResetKey;
+        internal static ConfigEntry<KeyCode> StepUp, StepDown, ResetKey;
         /// <summary>
         /// A shortcut can require modifiers, Ctrl + C by default, and is tested with IsDown.
         /// </summary>
@@ -76,9 +76,7 @@ namespace AnyAngle
                 "Hold this and turn the mouse wheel to move the piece left / right.");
             WheelHeight = Config.Bind("Keys", "WheelHeight", KeyCode.V,
                 "Hold this and turn the mouse wheel to move the piece up / down.");
-            // The field is named CycleStep, but its config key is StepUp; renaming the key changes
-            // the entry name in the config file.
-            CycleStep = Config.Bind("Keys", "StepUp", KeyCode.KeypadPlus,
+            StepUp = Config.Bind("Keys", "StepUp", KeyCode.KeypadPlus,
                 "Next step size (fine / medium / coarse / large). Shift + Ctrl + mouse wheel does the same.");
             StepDown = Config.Bind("Keys", "StepDown", KeyCode.KeypadMinus, "Previous step size.");
             ResetKey = Config.Bind("Keys", "Reset", KeyCode.Delete, "Reset offset and rotation.");
