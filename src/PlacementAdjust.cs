@@ -161,21 +161,21 @@ namespace AnyAngle
 
             // If the snap search did not run, rotate and move the ghost here. If a
             // snap moved the ghost after it was moved, apply the offset again.
-            Vector3 step = PlacementAdjust.Offset;
+            Vector3 offset = PlacementAdjust.Offset;
             // The net move is the wanted offset minus the offset stored on the aimed piece. For
             // example, an offset of (0,0.5,0) aimed at a piece placed with (0,0.5,0) adds nothing,
             // and with no hit piece the full offset applies.
             if (!Nudge.Applied)
             {
                 Nudge.Rotate(ghost.transform);
-                ghost.transform.position += step - Nudge.OffsetOf(Nudge.HitPiece);
+                ghost.transform.position += offset - Nudge.OffsetOf(Nudge.HitPiece);
             }
             else if ((ghost.transform.position - Nudge.PreSnapPos).sqrMagnitude > 1e-6f)
             {
                 // A change larger than 0.001 units since PreSnapPos means the snap replaced the
                 // moved position. The offset is therefore added again, less the one stored on the
                 // piece that owns the snap point.
-                ghost.transform.position += step - Nudge.OffsetOf(Nudge.SnapTarget);
+                ghost.transform.position += offset - Nudge.OffsetOf(Nudge.SnapTarget);
             }
 
             // Recheck no-build and private areas at the moved position, and
@@ -185,15 +185,15 @@ namespace AnyAngle
             // when ignoring is on, only InvalidPlacementZone becomes Valid; any other status from
             // the game is kept.
             Player.PlacementStatus status = Status(__instance);
-            Vector3 aim = ghost.transform.position;
+            Vector3 pos = ghost.transform.position;
             Piece ghostPiece = ghost.GetComponent<Piece>();
             // The ghost's own PrivateArea, if it has one, supplies the radius and the flag passed
             // to the access check.
             PrivateArea area = ghostPiece != null
                 ? ghostPiece.GetComponent<PrivateArea>() : null;
-            if (Location.IsInsideNoBuildLocation(aim))
+            if (Location.IsInsideNoBuildLocation(pos))
                 status = Player.PlacementStatus.NoBuildZone;
-            else if (!PrivateArea.CheckAccess(aim,
+            else if (!PrivateArea.CheckAccess(pos,
                 area ? area.m_radius : 0f, false, area != null))
                 status = Player.PlacementStatus.PrivateZone;
             else if (ignore
