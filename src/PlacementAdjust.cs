@@ -180,7 +180,6 @@ namespace AnyAngle
 
             // Recheck no-build and private areas at the moved position, and
             // optionally accept an invalid placement zone.
-            bool ignore = Plugin.IgnoreInvalid.Value;
             // The checks run in priority order: a no-build location wins over a private area, and
             // when ignoring is on, only InvalidPlacementZone becomes Valid; any other status from
             // the game is kept.
@@ -196,7 +195,7 @@ namespace AnyAngle
             else if (!PrivateArea.CheckAccess(pos,
                 area ? area.m_radius : 0f, false, area != null))
                 status = Player.PlacementStatus.PrivateZone;
-            else if (ignore
+            else if (Plugin.IgnoreInvalid.Value
                 && status == Player.PlacementStatus.InvalidPlacementZone)
                 status = Player.PlacementStatus.Valid;
             // Writes the final status back into the player's field.
