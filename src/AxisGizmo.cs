@@ -360,13 +360,13 @@ namespace AnyAngle
 
             // Screen pixels have their origin at the bottom left, and z is the depth in front of
             // the camera; below 0.05 the point is behind or at the camera, so no label is drawn.
-            Vector3 clip = cam.WorldToScreenPoint(anchor + Vector3.up * 0.1f);
-            if (clip.z < 0.05f) return;
+            Vector3 screenPoint = cam.WorldToScreenPoint(anchor + Vector3.up * 0.1f);
+            if (screenPoint.z < 0.05f) return;
 
             // Scales from the camera's pixel size to the screen's and flips y, because GUI counts
             // from the top; the label then sits 70·s pixels above the point.
-            float textX = clip.x / cam.pixelWidth * Screen.width;
-            float textY = Screen.height - clip.y / cam.pixelHeight * Screen.height - 70f * s;
+            float textX = screenPoint.x / cam.pixelWidth * Screen.width;
+            float textY = Screen.height - screenPoint.y / cam.pixelHeight * Screen.height - 70f * s;
 
             // The style is made once and reused. The font size is recomputed each call so a change
             // in s applies; s of 1.5 gives 27.
