@@ -165,8 +165,8 @@ internal static class SnapPatch
         Nudge.Rotate(ghost);
         // Runs before FindClosestSnapPoints, so vanilla searches for snap points from the adjusted
         // ghost.
-        ghost.transform.position += PlacementAdjust.Offset - Nudge.OffsetOf(Nudge.HitPiece);
-        Nudge.PreSnapPos = ghost.transform.position;
+        ghost.position += PlacementAdjust.Offset - Nudge.OffsetOf(Nudge.HitPiece);
+        Nudge.PreSnapPos = ghost.position;
         Nudge.Applied = true;
     }
 
