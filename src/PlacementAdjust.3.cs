@@ -97,10 +97,10 @@ internal class PlacementAdjust : MonoBehaviour
     {
         Player? player = Player.m_localPlayer;
         if (player == null) return;
-        Nudge.CameraAxes(player, out Vector3 right_v, out Vector3 fwd_v);
+        Nudge.CameraAxes(player, out Vector3 rightDir, out Vector3 fwdDir);
         // Steps follow the camera's view on the ground plane, so "forward" is always away from the
         // viewer. The stored offset itself is in world space.
-        Offset += right_v * right + Vector3.up * up + fwd_v * fwd;
+        Offset += rightDir * right + Vector3.up * up + fwdDir * fwd;
     }
 
     private static void CopyFromTarget()
