@@ -49,7 +49,7 @@ namespace AnyAngle
             new Color(0.4f, 1f, 0.3f),
             new Color(0.3f, 0.55f, 1f)
         };
-        static readonly Color Ring = new Color(1f, 0.9f, 0.1f);
+        static readonly Color RingColor = new Color(1f, 0.9f, 0.1f);
 
         /// <summary>
         /// Ring resolution; the line renderer's loop flag joins the last point to the first.
@@ -305,7 +305,7 @@ namespace AnyAngle
                     rings[i].SetPosition(k,
                         centre + (dir1 * Mathf.Cos(a) + dir2 * Mathf.Sin(a)) * r);
                 }
-                Color rc = Ring;
+                Color rc = RingColor;
                 // Non-active rings fade to 0.55 alpha when no axis is active, or 0.25 when another
                 // one is.
                 if (!isActive)
